@@ -79,21 +79,20 @@ public class CustomActionsTests : IDisposable
     }
 
     [Fact]
-    public void UpdateActiveSetupIncrementsVersionInBothHives()
-    {
-        Registry.LocalMachine.CreateSubKey(ActiveSetup).SetValue("Version", "3");
-        session["CustomActionData"] = Component;
-        Assert.Equal(ActionResult.Success, Actions.UpdateActiveSetup(session));
-        Assert.Equal("4", Registry.LocalMachine.OpenSubKey(ActiveSetup).GetValue("Version"));
-        Assert.Equal("4", Registry.CurrentUser.OpenSubKey(ActiveSetup).GetValue("Version"));
-    }
-
-    [Fact]
-    public void UpdateActiveSetupStartsAtOneWithoutVersion()
+    public void UpdateActiveSetupCountsTheVersionFromOneInBothHivesOrFails()
     {
         session["CustomActionData"] = Component;
         Assert.Equal(ActionResult.Success, Actions.UpdateActiveSetup(session));
         Assert.Equal("1", Registry.LocalMachine.OpenSubKey(ActiveSetup).GetValue("Version"));
+        Registry.LocalMachine.CreateSubKey(ActiveSetup).SetValue("Version", "not a number");
+        Actions.UpdateActiveSetup(session);
+        Assert.Equal("1", Registry.CurrentUser.OpenSubKey(ActiveSetup).GetValue("Version"));
+        Registry.LocalMachine.CreateSubKey(ActiveSetup).SetValue("Version", "3");
+        Assert.Equal(ActionResult.Success, Actions.UpdateActiveSetup(session));
+        Assert.Equal("4", Registry.LocalMachine.OpenSubKey(ActiveSetup).GetValue("Version"));
+        Assert.Equal("4", Registry.CurrentUser.OpenSubKey(ActiveSetup).GetValue("Version"));
+        session["CustomActionData"] = new string('x', 300); // too long a key name for the registry
+        Assert.Equal(ActionResult.Failure, Actions.UpdateActiveSetup(session));
     }
 
     [Fact]
