@@ -58,17 +58,17 @@ static Pair **find(Pair **list, const wchar16 *name)
     return list;
 }
 
-static Record *record(int handle)
+static Record **record(int handle)
 {
-    Record *r = records;
-    while (r && r->handle != handle) r = r->next;
+    Record **r = &records;
+    while (*r && (*r)->handle != handle) r = &(*r)->next;
     return r;
 }
 
 static const char *state_name(int state)
 {
     static const char *names[] = { "Unknown", "Advertised", "Absent", "Local", "Source", "Default" };
-    return state >= -1 && state <= 5 ? names[state < 1 ? 0 : state] : "Unknown";
+    return state >= 1 && state <= 5 ? names[state] : "Unknown";
 }
 
 /* Frees one entry and gives the one after it. */
@@ -98,8 +98,7 @@ unsigned MsiOpenPackageEx(const wchar16 *path, unsigned options, int *session)
 
 unsigned MsiCloseHandle(int handle)
 {
-    Record **r = &records;
-    while (*r && (*r)->handle != handle) r = &(*r)->next;
+    Record **r = record(handle);
     if (*r)
     {
         Record *gone = *r;
@@ -186,13 +185,13 @@ int MsiCreateRecord(unsigned count)
 
 unsigned MsiRecordGetFieldCount(int handle)
 {
-    Record *r = record(handle);
+    Record *r = *record(handle);
     return r ? r->count : (unsigned)-1;
 }
 
 unsigned MsiRecordSetString(int handle, unsigned field, const wchar16 *value)
 {
-    Record *r = record(handle);
+    Record *r = *record(handle);
     if (!r) return ERROR_INVALID_HANDLE;
     if (field > r->count) return ERROR_INVALID_PARAMETER;
     free(r->fields[field]);
@@ -203,7 +202,7 @@ unsigned MsiRecordSetString(int handle, unsigned field, const wchar16 *value)
 /* Logs field 0 of the record, the message text, and answers OK. */
 int MsiProcessMessage(int session, unsigned type, int handle)
 {
-    Record *r = record(handle);
+    Record *r = *record(handle);
     if (session != SESSION || !r) return -1;
     print16(r->fields[0]);
     printf("\n");
