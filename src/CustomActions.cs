@@ -45,6 +45,7 @@ namespace CustomActions
                 // Waits for msiexec to finish so the registry check below sees the result of the
                 // uninstall.
                 uninstaller.WaitForExit();
+                uninstaller.Dispose();
 
                 value = Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Installer\\Products\\C374C1DD1A6BE4F4DB3841AA09CAC69B", "ProductName", "");
                 product = "";
@@ -93,6 +94,7 @@ namespace CustomActions
                     Arguments = "/passive /x " + guid,
                 });
                 uninstaller.WaitForExit();
+                uninstaller.Dispose();
 
                 value = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + guid, "UninstallString", "");
                 product = "";
@@ -236,36 +238,40 @@ namespace CustomActions
         [CustomAction]
         public static ActionResult Kill(Session session)
         {
-            KillProcesses(pnamesacad);
-            return ActionResult.Success;
+            return KillProcesses(pnamesacad) ? ActionResult.Success : ActionResult.Failure;
         }
 
         [CustomAction]
         public static ActionResult Kill4Browser(Session session)
         {
-            KillProcesses(pnamesbowser);
-            return ActionResult.Success;
+            return KillProcesses(pnamesbowser) ? ActionResult.Success : ActionResult.Failure;
         }
 
         /// <summary>
-        /// Any exception, such as access denied or a process that has already exited, stops the
-        /// remaining kills without any error. The caller still returns Success.
+        /// A process that has already exited is passed over. Any other failure, such as access
+        /// denied, does not stop the remaining kills, and gives false so the caller returns Failure.
         /// </summary>
-        public static void KillProcesses(string[] pnames)
+        public static bool KillProcesses(string[] pnames)
         {
-            try
+            bool killed = true;
+            foreach (string pname in pnames)
             {
-                foreach (string pname in pnames)
+                foreach (Process proc in Process.GetProcessesByName(pname))
                 {
-                    foreach (Process proc in Process.GetProcessesByName(pname))
+                    try
                     {
                         proc.Kill();
                     }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                    catch (Exception)
+                    {
+                        killed = false;
+                    }
                 }
             }
-            catch (Exception)
-            {
-            }
+            return killed;
         }
 
         // Build the "Installed Autodesk® ACAD Products" listbox contents using
