@@ -13,7 +13,7 @@ namespace CustomActions
         /// <summary>
         /// Process names are given without the ".exe" extension, as GetProcessesByName expects.
         /// </summary>
-        public static readonly string[] pnamesbowser = new string[] { "Jaltazo.Browser" };
+        public static readonly string[] pnamesbrowser = new string[] { "Jaltazo.Browser" };
         public static readonly string[] pnamesacad = new string[] { "acad", "PointCloudEngine" };
 
         [CustomAction]
@@ -244,7 +244,7 @@ namespace CustomActions
         [CustomAction]
         public static ActionResult Kill4Browser(Session session)
         {
-            return KillProcesses(pnamesbowser) ? ActionResult.Success : ActionResult.Failure;
+            return KillProcesses(pnamesbrowser) ? ActionResult.Success : ActionResult.Failure;
         }
 
         /// <summary>
